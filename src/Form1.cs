@@ -25,7 +25,7 @@ namespace BuildOS
             optionView.Groups.Add("SYS", "SYS Options");
             optionView.Groups.Add("OEM", "OEM Options");
 
-            LoadOptions(optionView.Groups["SYS"], @"SYS\OPTIONS.txt");
+            LoadOptions(optionView.Groups["SYS"], @"SYS/OPTIONS.txt");
             // Each OEM subfolder that has an OPTIONS.txt adds its entries to the same OEM group.
             foreach (string imageDir in Directory.GetDirectories("OEM"))
                 if (File.Exists(Path.Combine(imageDir, "OPTIONS.txt")))
@@ -38,12 +38,28 @@ namespace BuildOS
         public Dictionary<Guid, ListViewItem> options;
         public Dictionary<Guid, bool> @checked;
         /// <summary>
-        /// The trailing backslash lets names be appended directly.
+        /// The trailing slash lets names be appended directly.
         /// </summary>
-        private static string dump = @"temp\dump\";
-        private static string temp = @"temp\";
-        private static string pack = @"temp\packages\";
+        private static string dump = @"temp/dump/";
+        private static string temp = @"temp/";
+        private static string pack = @"temp/packages/";
 
+        private void button1_Click(object sender, EventArgs e)
+        {
+            if (worker.IsBusy)
+            {
+                worker.CancelAsync();
+                return;
+            }
+            // The worker thread must not read the ListView, so the check states are taken here.
+            @checked = new Dictionary<Guid, bool>();
+            foreach (KeyValuePair<Guid, ListViewItem> option in options)
+                @checked.Add(option.Key, option.Value.Checked);
+
+            optionView.Enabled = false;
+            button1.Text = "Cancel";
+            worker.RunWorkerAsync();
+        }
         private void worker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             // -1 is used as a reset signal between phases.
@@ -79,13 +95,13 @@ namespace BuildOS
 
             // A missing OS.bat throws; the worker passes the error to RunWorkerCompleted as
             // e.Error.
-            LoadEnvironmentVariables(@"SYS\OS.bat");
+            LoadEnvironmentVariables(@"SYS/OS.bat");
 
             // A cancel during deletion sets e.Cancel and returns, and the check below then ends
             // the run.
             DeleteDirectory(new DirectoryInfo("temp"), worker, e);
-            Directory.CreateDirectory(@"temp\packages");
-            Directory.CreateDirectory(@"temp\dump");
+            Directory.CreateDirectory(@"temp/packages");
+            Directory.CreateDirectory(@"temp/dump");
 
             if (worker.CancellationPending)
             { e.Cancel = true; return; }
@@ -101,7 +117,7 @@ namespace BuildOS
 
             // The steps run in order: boot.hv first, then the package cabinet, then default.hv and
             // user.hv.
-            if (Execute(@"Tools\rgucomp.exe", "-b") != 0)
+            if (Execute(@"Tools/rgucomp.exe", "-b") != 0)
             {
                 MessageBox.Show("'Error building boot.hv!", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
@@ -114,7 +130,7 @@ namespace BuildOS
 
             // The wildcard matches GUID-style names with a three-character extension. The "n"
             // command creates a new cabinet.
-            if (Execute(@"Tools\cabarc.exe", @"n Packages\packages.cab.pkg packages\*-*-*-*-*.???") != 0)
+            if (Execute(@"Tools/cabarc.exe", @"n Packages/packages.cab.pkg packages/*-*-*-*-*.???") != 0)
             {
                 MessageBox.Show("'Error building packages.cab.pkg file!", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
@@ -124,7 +140,7 @@ namespace BuildOS
             { e.Cancel = true; return; }
             worker.ReportProgress((100 / 3) * 2);
 
-            if (Execute(@"Tools\rgucomp.exe", null) != 0)
+            if (Execute(@"Tools/rgucomp.exe", null) != 0)
             {
                 MessageBox.Show("'Error building default.hv and user.hv!", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
@@ -139,12 +155,12 @@ namespace BuildOS
 
             // The target names are free because temp is deleted and recreated at the start of each
             // run.
-            File.Move(@"temp\default.hv", @"temp\dump\default.hv");
-            File.Move(@"temp\user.hv", @"temp\dump\user.hv");
-            File.Move(@"temp\packages.sof", @"temp\dump\packages.sof");
+            File.Move(@"temp/default.hv", @"temp/dump/default.hv");
+            File.Move(@"temp/user.hv", @"temp/dump/user.hv");
+            File.Move(@"temp/packages.sof", @"temp/dump/packages.sof");
 
-            BinaryReader reader = new BinaryReader(File.OpenRead(@"temp\initflashfiles.dat"));
-            BinaryWriter writer = new BinaryWriter(File.OpenWrite(@"temp\dump\initflashfiles.dat"));
+            BinaryReader reader = new BinaryReader(File.OpenRead(@"temp/initflashfiles.dat"));
+            BinaryWriter writer = new BinaryWriter(File.OpenWrite(@"temp/dump/initflashfiles.dat"));
 
             // This guard means an empty file is never seeked or read.
             if (0 <= reader.PeekChar())
@@ -166,8 +182,8 @@ namespace BuildOS
 
             // Directory.Delete throws on read-only files; copied package files have their
             // attributes cleared for this reason.
-            Directory.Delete(@"temp\packages", true);
-            Directory.Delete(@"temp\registry", true);
+            Directory.Delete(@"temp/packages", true);
+            Directory.Delete(@"temp/registry", true);
         }
         private void Copy(FileSystemInfo fileSystem)
         {
@@ -176,7 +192,7 @@ namespace BuildOS
                 DirectoryInfo dir = (DirectoryInfo)fileSystem;
                 // Only the folder's top-level files are copied into dump\<name>\, and CopyTo
                 // throws if a target already exists.
-                string dir_ = (dump + dir.Name) + @"\";
+                string dir_ = (dump + dir.Name) + @"/";
                 Directory.CreateDirectory(dir_);
 
                 foreach (FileInfo file in dir.GetFiles())
@@ -186,6 +202,26 @@ namespace BuildOS
             {
                 FileInfo file = (FileInfo)fileSystem;
                 file.CopyTo(dump + file.Name);
+            }
+        }
+        private void CopyPackage(DirectoryInfo pkgDir)
+        {
+            bool check;
+            // A package of an unchecked option is left out.
+            if (@checked.TryGetValue(GetDeviceManifest(pkgDir).GuidPackage, out check) && !check)
+                return;
+
+            foreach (FileSystemInfo entry in pkgDir.GetFileSystemInfos())
+            {
+                if (entry.Extension == ".dsm" || entry.Extension == ".rgu")
+                    ((FileInfo)entry).CopyTo(pack + entry.Name).Attributes = FileAttributes.Normal;
+                else if (entry.Name == "initflashfiles.txt")
+                    // CopyPackages reads the collected text back as UTF-16.
+                    File.AppendAllText(temp + entry.Name, File.ReadAllText(entry.FullName), Encoding.Unicode);
+                else if (entry.Name == "initflashfiles.dat" || entry.Name == "packages.sof")
+                    ((FileInfo)entry).CopyTo(temp + entry.Name).Attributes = FileAttributes.Normal;
+                else if (entry.Name != "OPTIONS.txt")
+                    Copy(entry);
             }
         }
         private DeviceManifest GetDeviceManifest(DirectoryInfo pkgDir)
@@ -265,11 +301,11 @@ namespace BuildOS
             /* prepare files */
             SetStatus("Preparing files...");
 
-            if (File.Exists(@"temp\initflashfiles.txt"))
+            if (File.Exists(@"temp/initflashfiles.txt"))
             {
                 // The text is appended to initflashfiles.dat in UTF-16 after a line break.
-                StreamReader reader8 = new StreamReader(@"temp\initflashfiles.txt", Encoding.Unicode);
-                StreamWriter writer13 = new StreamWriter(@"temp\initflashfiles.dat", true, Encoding.Unicode);
+                StreamReader reader8 = new StreamReader(@"temp/initflashfiles.txt", Encoding.Unicode);
+                StreamWriter writer13 = new StreamWriter(@"temp/initflashfiles.dat", true, Encoding.Unicode);
 
                 writer13.WriteLine();
                 writer13.Write(reader8.ReadToEnd());
@@ -279,14 +315,14 @@ namespace BuildOS
             }
 
 
-            File.Copy(@"ROM\XIP\boot.rgu", @".\temp\boot.rgu");
+            File.Copy(@"ROM/XIP/boot.rgu", @"./temp/boot.rgu");
 
-            FileInfo[] files = new DirectoryInfo(@"ROM\XIP").GetFiles("????????-????-????-????-????????????.???");
+            FileInfo[] files = new DirectoryInfo(@"ROM/XIP").GetFiles("????????-????-????-????-????????????.???");
 
             for (int i = 0; i < files.Length; i++)
             {
                 // Clearing attributes lets temp\packages be deleted recursively during cleanup.
-                files[i].CopyTo(Path.Combine(@"temp\packages", files[i].Name)).Attributes = FileAttributes.Normal;
+                files[i].CopyTo(Path.Combine(@"temp/packages", files[i].Name)).Attributes = FileAttributes.Normal;
 
                 if (worker.CancellationPending)
                 {
@@ -297,8 +333,8 @@ namespace BuildOS
                 worker.ReportProgress((100 * i) / files.Length);
             }
 
-            FileInfo PackagesSofFile = new FileInfo(@"temp\packages.sof");
-            FileStream sofStream = new FileStream(@"temp\packages.sof", FileMode.Open);
+            FileInfo PackagesSofFile = new FileInfo(@"temp/packages.sof");
+            FileStream sofStream = new FileStream(@"temp/packages.sof", FileMode.Open);
 
             List<Guid> packages = new List<Guid>();
 
@@ -408,6 +444,7 @@ namespace BuildOS
             this.toolStripProgressBar = new System.Windows.Forms.ToolStripProgressBar();
             this.button1 = new System.Windows.Forms.Button();
             this.optionView = new System.Windows.Forms.ListView();
+            this.worker = new System.ComponentModel.BackgroundWorker();
             System.Windows.Forms.ColumnHeader columnHeader1 = new System.Windows.Forms.ColumnHeader();
             this.statusStrip1.SuspendLayout();
             this.SuspendLayout();
@@ -476,6 +513,14 @@ namespace BuildOS
             this.optionView.UseCompatibleStateImageBehavior = false;
             this.optionView.View = System.Windows.Forms.View.Details;
             // 
+            // worker
+            // 
+            this.worker.WorkerReportsProgress = true;
+            this.worker.WorkerSupportsCancellation = true;
+            this.worker.DoWork += new System.ComponentModel.DoWorkEventHandler(this.worker_DoWork);
+            this.worker.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(this.worker_ProgressChanged);
+            this.worker.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.worker_RunWorkerCompleted);
+            // 
             // Form1
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
@@ -494,7 +539,7 @@ namespace BuildOS
         }
         private int Execute(string fileName, string arguments)
         {
-            StreamWriter log = new StreamWriter(@"temp\log.txt", true);
+            StreamWriter log = new StreamWriter(@"temp/log.txt", true);
 
             ProcessStartInfo startInfo = new ProcessStartInfo();
             startInfo.CreateNoWindow = true;
@@ -505,7 +550,7 @@ namespace BuildOS
             startInfo.WorkingDirectory = "temp";
             startInfo.RedirectStandardOutput = true;
             startInfo.UseShellExecute = false;
-            startInfo.FileName = fileName;
+            startInfo.FileName = Path.GetFullPath(fileName);
             startInfo.Arguments = arguments;
 
             Process exeProcess = new Process();
