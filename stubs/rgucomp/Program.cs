@@ -21,7 +21,8 @@ namespace Rgucomp
             bool boot = args.Length > 0 && args[0] == "-b";
             string cab = Path.Combine(dir, "Packages/packages.cab.pkg");
             string sof = Path.Combine(dir, "packages.sof");
-            foreach (string input in boot ? new[] { Path.Combine(dir, "boot.rgu") } : new[] { cab, sof })
+            string bootRgu = Path.Combine(dir, "boot.rgu");
+            foreach (string input in boot ? new[] { bootRgu } : new[] { cab, sof })
                 if (!File.Exists(input))
                 {
                     Console.WriteLine("'" + input + "' missing!");
@@ -31,7 +32,7 @@ namespace Rgucomp
             if (boot)
             {
                 List<string> hive = new List<string>();
-                Compile(Path.Combine(dir, "boot.rgu"), hive, hive);
+                Compile(bootRgu, hive, hive);
                 File.WriteAllLines(Path.Combine(dir, "boot.hv"), hive);
                 return 0;
             }
