@@ -33,6 +33,9 @@ namespace BuildOS
         }
         private void SetStatus(string status)
         {
+            // DoWork and its helpers run on the worker thread; the label belongs to the UI thread.
+            if (InvokeRequired)
+            { Invoke(new Action<string>(SetStatus), status); return; }
             toolStripStatusLabel.Text = status;
         }
         public Dictionary<Guid, ListViewItem> options;
@@ -119,8 +122,7 @@ namespace BuildOS
             // user.hv.
             if (Execute(@"Tools/rgucomp.exe", "-b") != 0)
             {
-                MessageBox.Show("'Error building boot.hv!", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                return;
+                throw new Exception("'Error building boot.hv!");
             }
 
             if (worker.CancellationPending)
@@ -132,8 +134,7 @@ namespace BuildOS
             // command creates a new cabinet.
             if (Execute(@"Tools/cabarc.exe", @"n Packages/packages.cab.pkg packages/*-*-*-*-*.???") != 0)
             {
-                MessageBox.Show("'Error building packages.cab.pkg file!", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                return;
+                throw new Exception("'Error building packages.cab.pkg file!");
             }
 
             if (worker.CancellationPending)
@@ -142,8 +143,7 @@ namespace BuildOS
 
             if (Execute(@"Tools/rgucomp.exe", null) != 0)
             {
-                MessageBox.Show("'Error building default.hv and user.hv!", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                return;
+                throw new Exception("'Error building default.hv and user.hv!");
             }
 
             if (worker.CancellationPending)
@@ -159,7 +159,8 @@ namespace BuildOS
             File.Move(@"temp/user.hv", @"temp/dump/user.hv");
             File.Move(@"temp/packages.sof", @"temp/dump/packages.sof");
 
-            BinaryReader reader = new BinaryReader(File.OpenRead(@"temp/initflashfiles.dat"));
+            // Latin-1 reads each byte as one character, so PeekChar looks at one byte at a time.
+            BinaryReader reader = new BinaryReader(File.OpenRead(@"temp/initflashfiles.dat"), Encoding.GetEncoding(28591));
             BinaryWriter writer = new BinaryWriter(File.OpenWrite(@"temp/dump/initflashfiles.dat"));
 
             // This guard means an empty file is never seeked or read.
@@ -376,30 +377,35 @@ namespace BuildOS
 
             string line;
             StreamReader reader = new StreamReader(file);
-            // .+ is greedy, so the variable takes everything up to the last '='. For example, "set
-            // A=B=C" sets A=B to C.
-            Regex rx = new Regex(@"set (?<variable>.+)=(?<value>.+)");
+            // The variable ends at the first '=', as in cmd: "set A=B=C" sets A to B=C.
+            Regex rx = new Regex(@"set (?<variable>.+?)=(?<value>.+)");
             Match m;
             List<string> list = new List<string>();
 
-            while ((line = reader.ReadLine()) != null)
+            try
             {
-                line = line.Trim();
-                if (line == "") continue;
-
-                if ((m = rx.Match(line)).Success)
+                while ((line = reader.ReadLine()) != null)
                 {
-                    string value = m.Groups["value"].Value;
-                    if (!list.Contains(value))
-                        list.Add(value);
-                    Environment.SetEnvironmentVariable(m.Groups["variable"].Value, value);
-                    continue;
-                }
+                    line = line.Trim();
+                    if (line == "") continue;
 
-                // Any nonblank line that is not a set line throws, including echo or rem lines.
-                throw new SyntaxErrorException(file);
+                    if ((m = rx.Match(line)).Success)
+                    {
+                        string value = m.Groups["value"].Value;
+                        if (!list.Contains(value))
+                            list.Add(value);
+                        Environment.SetEnvironmentVariable(m.Groups["variable"].Value, value);
+                        continue;
+                    }
+
+                    // Any nonblank line that is not a set line throws, including echo or rem lines.
+                    throw new SyntaxErrorException(file);
+                }
             }
-            reader.Close();
+            finally
+            {
+                reader.Close();
+            }
 
             return list;
         }
@@ -541,33 +547,39 @@ namespace BuildOS
         {
             StreamWriter log = new StreamWriter(@"temp/log.txt", true);
 
-            ProcessStartInfo startInfo = new ProcessStartInfo();
-            startInfo.CreateNoWindow = true;
-            // StartInfo starts with a copy of this process's environment, so values from OS.bat
-            // reach the tools. Add throws if OS.bat already set _FLATRELEASEDIR.
-            startInfo.EnvironmentVariables.Add("_FLATRELEASEDIR", ".");
-            // Relative tool arguments and the "." release dir both resolve against temp.
-            startInfo.WorkingDirectory = "temp";
-            startInfo.RedirectStandardOutput = true;
-            startInfo.UseShellExecute = false;
-            startInfo.FileName = Path.GetFullPath(fileName);
-            startInfo.Arguments = arguments;
-
             Process exeProcess = new Process();
-            exeProcess.StartInfo = startInfo;
-            exeProcess.Start();
+            try
+            {
+                ProcessStartInfo startInfo = new ProcessStartInfo();
+                startInfo.CreateNoWindow = true;
+                // StartInfo starts with a copy of this process's environment, so values from OS.bat
+                // reach the tools. Add throws if OS.bat already set _FLATRELEASEDIR.
+                startInfo.EnvironmentVariables.Add("_FLATRELEASEDIR", ".");
+                // Relative tool arguments and the "." release dir both resolve against temp.
+                startInfo.WorkingDirectory = "temp";
+                startInfo.RedirectStandardOutput = true;
+                startInfo.UseShellExecute = false;
+                startInfo.FileName = Path.GetFullPath(fileName);
+                startInfo.Arguments = arguments;
 
-            string line;
-            // Drain stdout before WaitForExit; a full output pipe would otherwise block the tool
-            // and this wait forever.
-            while ((line = exeProcess.StandardOutput.ReadLine()) != null)
-                log.WriteLine(line);
+                exeProcess.StartInfo = startInfo;
+                exeProcess.Start();
 
-            exeProcess.WaitForExit();
+                string line;
+                // Drain stdout before WaitForExit; a full output pipe would otherwise block the tool
+                // and this wait forever.
+                while ((line = exeProcess.StandardOutput.ReadLine()) != null)
+                    log.WriteLine(line);
 
-            log.Close();
+                exeProcess.WaitForExit();
 
-            return exeProcess.ExitCode;
+                return exeProcess.ExitCode;
+            }
+            finally
+            {
+                log.Close();
+                exeProcess.Close();
+            }
         }
 
         private ToolStripStatusLabel toolStripStatusLabel;
@@ -607,20 +619,26 @@ namespace BuildOS
                 // The format is "OPT TRUE:name" or "OPT FALSE:name", followed by ids until END.
                 // The case must match for bool.Parse.
                 Regex opt = new Regex(@"OPT (?<check>TRUE|FALSE):(?<name>.+)");
-                while ((line = reader.ReadLine()) != null)
+                try
                 {
-                    line = line.Trim();
-                    if (line == "") continue;
-                    if (line.StartsWith(";")) continue; // comment
-                    Match optRx = opt.Match(line);
-                    if (optRx.Success)
+                    while ((line = reader.ReadLine()) != null)
                     {
-                        AddOpt(lvg, optRx.Groups["name"].Value, bool.Parse(optRx.Groups["check"].Value), reader);
-                        continue;
+                        line = line.Trim();
+                        if (line == "") continue;
+                        if (line.StartsWith(";")) continue; // comment
+                        Match optRx = opt.Match(line);
+                        if (optRx.Success)
+                        {
+                            AddOpt(lvg, optRx.Groups["name"].Value, bool.Parse(optRx.Groups["check"].Value), reader);
+                            continue;
+                        }
+                        throw new SyntaxErrorException(file);
                     }
-                    throw new SyntaxErrorException(file);
                 }
-                reader.Close();
+                finally
+                {
+                    reader.Close();
+                }
             }
         }
         public void AddOpt(ListViewGroup lvg, string name, bool check, StreamReader sr)

@@ -29,6 +29,8 @@ namespace BuildOS.Tests
             CopyTree(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/kitchen"), kitchen);
             Directory.SetCurrentDirectory(kitchen);
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            // As under a debugger: the worker thread must not touch the form's controls.
+            Control.CheckForIllegalCrossThreadCalls = true;
             form = new Form1();
             form.Show();
         }
@@ -121,6 +123,8 @@ namespace BuildOS.Tests
             Click(1);
 
             Assert.Equal("Done", Status);
+            // OS.bat's "set KITCHEN_FLAGS=LANG=0409" splits at the first '=', as cmd does.
+            Assert.Equal("LANG=0409", Environment.GetEnvironmentVariable("KITCHEN_FLAGS"));
             Assert.Equal(new[] { ".ROM", ".VM", "base.txt", "clock.dll", "default.hv", "device.txt", "initflashfiles.dat", "packages.sof", "user.hv" },
                 Directory.GetFileSystemEntries("temp/dump").Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
             Assert.True(File.Exists("temp/dump/clock.dll/S000") && File.Exists("temp/dump/.ROM/nk.txt") && File.Exists("temp/dump/.VM/vm.txt"));
