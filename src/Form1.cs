@@ -433,7 +433,7 @@ namespace BuildOS
                 directory.Delete(true);
             }
         }
-        private void dy()
+        private void DisposeComponents()
         {
             if (components != null)
             {
@@ -593,13 +593,13 @@ namespace BuildOS
         /// When disposing, components are released first, and the base dispose runs even if that
         /// throws.
         /// </summary>
-        protected override void Dispose(bool e)
+        protected override void Dispose(bool disposing)
         {
-            if (e)
+            if (disposing)
             {
                 try
                 {
-                    dy();
+                    DisposeComponents();
                 }
                 finally
                 {
