@@ -193,11 +193,11 @@ namespace BuildOS
                 DirectoryInfo dir = (DirectoryInfo)fileSystem;
                 // Only the folder's top-level files are copied into dump\<name>\, and CopyTo
                 // throws if a target already exists.
-                string dir_ = (dump + dir.Name) + @"/";
-                Directory.CreateDirectory(dir_);
+                string dirPath = (dump + dir.Name) + @"/";
+                Directory.CreateDirectory(dirPath);
 
                 foreach (FileInfo file in dir.GetFiles())
-                    file.CopyTo(dir_ + file.Name);
+                    file.CopyTo(dirPath + file.Name);
             }
             else
             {
@@ -305,14 +305,14 @@ namespace BuildOS
             if (File.Exists(@"temp/initflashfiles.txt"))
             {
                 // The text is appended to initflashfiles.dat in UTF-16 after a line break.
-                StreamReader reader8 = new StreamReader(@"temp/initflashfiles.txt", Encoding.Unicode);
-                StreamWriter writer13 = new StreamWriter(@"temp/initflashfiles.dat", true, Encoding.Unicode);
+                StreamReader txtReader = new StreamReader(@"temp/initflashfiles.txt", Encoding.Unicode);
+                StreamWriter datWriter = new StreamWriter(@"temp/initflashfiles.dat", true, Encoding.Unicode);
 
-                writer13.WriteLine();
-                writer13.Write(reader8.ReadToEnd());
+                datWriter.WriteLine();
+                datWriter.Write(txtReader.ReadToEnd());
 
-                reader8.Close();
-                writer13.Close();
+                txtReader.Close();
+                datWriter.Close();
             }
 
 
@@ -415,13 +415,13 @@ namespace BuildOS
             {
                 SetStatus("Deleting " + directory.Name + "...");
 
-                FileInfo[] file_ = directory.GetFiles("*", SearchOption.AllDirectories);
+                FileInfo[] files = directory.GetFiles("*", SearchOption.AllDirectories);
 
-                int fileCount = file_.Length;
+                int fileCount = files.Length;
                 int fileMaximum = fileCount;
-                for (int i = 0; i < file_.Length; i++)
+                for (int i = 0; i < files.Length; i++)
                 {
-                    FileInfo file = file_[i];
+                    FileInfo file = files[i];
                     // Read-only files cannot be deleted, so attributes are cleared first.
                     file.Attributes = FileAttributes.Normal;
                     file.Delete();
@@ -618,7 +618,7 @@ namespace BuildOS
                 StreamReader reader = new StreamReader(file);
                 // The format is "OPT TRUE:name" or "OPT FALSE:name", followed by ids until END.
                 // The case must match for bool.Parse.
-                Regex opt = new Regex(@"OPT (?<check>TRUE|FALSE):(?<name>.+)");
+                Regex optRx = new Regex(@"OPT (?<check>TRUE|FALSE):(?<name>.+)");
                 try
                 {
                     while ((line = reader.ReadLine()) != null)
@@ -626,10 +626,10 @@ namespace BuildOS
                         line = line.Trim();
                         if (line == "") continue;
                         if (line.StartsWith(";")) continue; // comment
-                        Match optRx = opt.Match(line);
-                        if (optRx.Success)
+                        Match m = optRx.Match(line);
+                        if (m.Success)
                         {
-                            AddOpt(lvg, optRx.Groups["name"].Value, bool.Parse(optRx.Groups["check"].Value), reader);
+                            AddOpt(lvg, m.Groups["name"].Value, bool.Parse(m.Groups["check"].Value), reader);
                             continue;
                         }
                         throw new SyntaxErrorException(file);
