@@ -169,13 +169,12 @@ namespace BuildOS
                 // Skip the two-byte UTF-16 byte order mark (FF FE) when the first byte is 0xFF;
                 // otherwise seek back to offset 0, so the single byte read by the test is not
                 // lost.
-                reader.BaseStream.Seek((0x2 * (reader.BaseStream.ReadByte() != 0xFF ? 0 : 1)), SeekOrigin.Begin);
+                reader.BaseStream.Seek(reader.BaseStream.ReadByte() == 0xFF ? 2 : 0, SeekOrigin.Begin);
             }
             if (0 <= reader.PeekChar())
             {
-                int b;
                 // Copy byte by byte until PeekChar reports end of stream (-1).
-                do { writer.BaseStream.WriteByte((byte)(b = reader.ReadByte())); }
+                do { writer.BaseStream.WriteByte(reader.ReadByte()); }
                 while (0 <= reader.PeekChar());
             }
             reader.Close();
@@ -193,7 +192,7 @@ namespace BuildOS
                 DirectoryInfo dir = (DirectoryInfo)fileSystem;
                 // Only the folder's top-level files are copied into dump\<name>\, and CopyTo
                 // throws if a target already exists.
-                string dirPath = (dump + dir.Name) + @"/";
+                string dirPath = dump + dir.Name + @"/";
                 Directory.CreateDirectory(dirPath);
 
                 foreach (FileInfo file in dir.GetFiles())
@@ -238,8 +237,7 @@ namespace BuildOS
             if (dsmFiles[0].Length == 0)
             {
                 DeviceManifest dsmObj = new DeviceManifest(pkgDir.Name);
-                Guid dsmGuid = new Guid(Path.GetFileNameWithoutExtension(dsmFiles[0].Name));
-                dsmObj.GuidPackage = dsmGuid;
+                dsmObj.GuidPackage = new Guid(Path.GetFileNameWithoutExtension(dsmFiles[0].Name));
                 return dsmObj;
             }
             else
@@ -249,9 +247,8 @@ namespace BuildOS
         }
         private void CopyPackages(BackgroundWorker worker, DoWorkEventArgs e)
         {
-            DirectoryInfo[] SYSpackages = (new DirectoryInfo("SYS").GetDirectories());
-            DirectoryInfo[] OEMpackages = (new DirectoryInfo("OEM").GetDirectories());
-            int IdPackageCount = 0;
+            DirectoryInfo[] SYSpackages = new DirectoryInfo("SYS").GetDirectories();
+            DirectoryInfo[] OEMpackages = new DirectoryInfo("OEM").GetDirectories();
 
             int displayProgressMaximum = SYSpackages.Length + OEMpackages.Length;
             int displayProgress = 0;
@@ -266,7 +263,6 @@ namespace BuildOS
                 {
                     SetStatus("Progressing SYS package: " + pkgDir.Name);
                     CopyPackage(pkgDir);
-                    IdPackageCount++;
                     // Each package adds 100 and the sum is divided by the folder count. For 4
                     // folders the reports are 25, 50, 75 and 100.
                     displayProgress+= 100;
@@ -417,8 +413,7 @@ namespace BuildOS
 
                 FileInfo[] files = directory.GetFiles("*", SearchOption.AllDirectories);
 
-                int fileCount = files.Length;
-                int fileMaximum = fileCount;
+                int fileMaximum = files.Length;
                 for (int i = 0; i < files.Length; i++)
                 {
                     FileInfo file = files[i];
